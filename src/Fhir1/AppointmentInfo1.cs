@@ -1,3 +1,4 @@
+extern alias Dstu1;
 using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
@@ -8,6 +9,7 @@ using Fhir1;
 
 namespace TppAdapter.Fhir1
 {
+    using Dstu1::Hl7.Fhir.Model;
     /// <summary>
     /// The DSTU1 view of a diary appointment. Every slot-derived property is null when there is no
     /// slot.

@@ -1,3 +1,4 @@
+extern alias Dstu1;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,6 +12,7 @@ using Hl7.Fhir.Model;
 
 namespace TppAdapter.Fhir1
 {
+	using Dstu1::Hl7.Fhir.Model;
 	public class FhirEntries1: FhirEntries<BundleEntry>
 	{
 		private BloodPressureLinkByGroup _bloodPressures;

@@ -1,3 +1,4 @@
+extern alias Dstu1;
 /*
  * Wraps the shared slot model for this converter's FHIR version. It picks a constructor by whether
  * a slot id is present, builds slots from clinic and slot XML, and renders the slot type as a
@@ -12,6 +13,7 @@ using System.Xml.Linq;
 
 namespace TppAdapter.Fhir1
 {
+    using Dstu1::Hl7.Fhir.Model;
     public class SlotInfo1 : SlotInfo
     {
         /// <summary>

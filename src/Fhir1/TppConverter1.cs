@@ -1,3 +1,4 @@
+extern alias Dstu1;
 /*
  * Converts clinical-system XML strings into FHIR JSON, and FHIR JSON back into booking XML and
  * events. Each public method parses its input, builds a `Bundle` (or a `ValueSet`) through the
@@ -21,6 +22,8 @@ using System;
 
 namespace TppAdapter.Fhir1
 {
+    using Dstu1::Hl7.Fhir.Model;
+    using Dstu1::Hl7.Fhir.Serialization;
     public class TppConverter1 : JsonConverter1, ITppConverter, IDataConverter
     {
         public static ITppConverter Create() => new TppConverter1();

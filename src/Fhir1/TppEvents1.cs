@@ -1,3 +1,4 @@
+extern alias Dstu1;
 using Hl7.Fhir.Model;
 using System;
 using System.Collections.Generic;
@@ -9,6 +10,7 @@ using ClinicalCodeMapping;
 
 namespace TppAdapter.Fhir1
 {
+	using Dstu1::Hl7.Fhir.Model;
 	public class TppEvents1 : TppEvents
 	{
 		public static string Create(Condition condition)

@@ -16,7 +16,7 @@ using static Fhir3.FhirUtils3;
 
 namespace TppAdapter.Fhir3
 {
-    public class AppointmentInfo3 : AppointmentInfo
+    public partial class AppointmentInfo3 : AppointmentInfo
     {
         public AppointmentInfo3() { }
 
@@ -100,15 +100,6 @@ namespace TppAdapter.Fhir3
                         return null;
                 }
             }
-        }
-
-        /// <summary>
-        /// Keeps the raw status text as an extension, so distinctions the mapping merges, such as
-        /// Did Not Attend versus No Access Visit, still reach the resource.
-        /// </summary>
-        public void AddExtensionsToResource(DomainResource resource)
-        {
-            resource.TryAddExtension(ExtensionUrls.AppintmentStatus, Status);
         }
     }
 }
