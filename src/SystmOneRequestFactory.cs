@@ -20,6 +20,9 @@ namespace TppAdapter
         public static SystmOneRequest GetPatientRecord(string identifier, bool demographicsOnly) =>
             BasicRequest("GetPatientRecord", GetPatientRecordParameters(identifier, demographicsOnly), !demographicsOnly);
 
+        public static SystmOneRequest GetDocument(string identifier, string documentId) =>
+            BasicRequest("GetDocument", $"<Identity><NhsNumber>{identifier?.XmlEscape()}</NhsNumber></Identity><DocumentUID>{documentId?.XmlEscape()}</DocumentUID>");
+
         public static SystmOneRequest UpdatePatientRecord(string identifier, bool isCurentPatient, string eventXml) =>
             BasicRequest("UpdatePatientRecord", UpdatePatientRecordParameters(identifier, isCurentPatient, eventXml, false));
 

@@ -37,6 +37,12 @@ namespace TppAdapter.Fhir1
             return new AppointmentInfo1(diaryEntry, appointment, slotInfo);
         }
 
+        /// <summary>
+        /// add an 'AppointmentStatus' extension to a resource containing the TppStatus
+        /// </summary>
+        public void AddExtensionsToResource(Resource resource) =>
+            resource.AddExtension(new KeyValuePair<string, string>("http://fhir.healthvendor.example/appointmentStatus", Status));
+
         public CodeableConcept SlotTypeAsCodeableConcept
         {
             get { return (AsSlot as SlotInfo1)?.SlotTypeAsCodeableConcept(); }

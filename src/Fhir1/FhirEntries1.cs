@@ -16,6 +16,8 @@ namespace TppAdapter.Fhir1
 	public class FhirEntries1: FhirEntries<BundleEntry>
 	{
 		private BloodPressureLinkByGroup _bloodPressures;
+		private Dictionary<string, Medication> _knownMedication;
+		private ResourceReference _patientReference;
 
 		public FhirEntries1(IEnumerable<XElement> events, string patientId, HashSet<string> practitioners): base(events, patientId, practitioners) {}
 

@@ -24,6 +24,7 @@ namespace TppAdapter.Fhir1
 {
     using Dstu1::Hl7.Fhir.Model;
     using Dstu1::Hl7.Fhir.Serialization;
+    using Hl7 = Dstu1::Hl7;
     public class TppConverter1 : JsonConverter1, ITppConverter, IDataConverter
     {
         public static ITppConverter Create() => new TppConverter1();
@@ -132,6 +133,8 @@ namespace TppAdapter.Fhir1
 
             return slotInfo.ToXml(appointment.Reason);
         }
+
+        public void UpdateAppointment(AppointmentData appointment, string xml) => appointment.Id = xml.Content("AppointmentUID");
 
         /// <summary>
         /// Returns null for any object that is not a FHIR `Resource`, instead of throwing.

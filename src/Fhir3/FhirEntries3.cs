@@ -12,6 +12,7 @@ namespace TppAdapter.Fhir3
     public class FhirEntries3 : FhirEntries<DomainResource>
     {
         private BloodPressureLinkByGroup3 _bloodPressures;
+        private ResourceReference _patientReference;
         private const string FreeText = "FreeText";
 
         public FhirEntries3(IEnumerable<XElement> events, string patientId, HashSet<string> practitioners)

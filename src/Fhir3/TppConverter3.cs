@@ -170,6 +170,8 @@ namespace TppAdapter.Fhir3
             SlotInfo3 slot = SlotInfo3.Create(slotId, localStart, duration);
             return slot.ToXml(appointment.Reason);
         }
+
+        public void UpdateAppointment(AppointmentData appointment, string xml) => appointment.Id = xml.Content("AppointmentUID");
         
         public string SerializeResource(object resource)
         {

@@ -334,13 +334,16 @@ namespace Common
 
         public static bool IsNullOrEmpty<T>(this ICollection<T> collection) => collection == null || collection.Count == 0;
 
-        public static void AddItem<T>(this IList<T> list, T item)
+        /// <summary>
+        /// Adds the item unless it is null.
+        /// </summary>
+        public static void AddItem<T>(IList<T> list, T item)
         {
             if (item != null)
                 list.Add(item);
         }
 
-        public static string ToMaxLength(this string text, int length) =>
+        public static string ToMaxLength(string text, int length) =>
             text == null || text.Length <= length ? text : text.Substring(0, length);
 
         public static string TryGetElement(this string[] array, int index) =>
@@ -348,6 +351,16 @@ namespace Common
 
         public static decimal? NullableDecimal(this string text) =>
             decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : (decimal?)null;
+    }
+
+    /// <summary>
+    /// The extension forms of the Utils helpers that callers also use as plain static calls.
+    /// </summary>
+    public static class UtilsExtensions
+    {
+        public static void AddItem<T>(this List<T> list, T item) => Utils.AddItem(list, item);
+
+        public static string ToMaxLength(this string text, int length) => Utils.ToMaxLength(text, length);
     }
 
     public static class FileUtils
