@@ -149,8 +149,8 @@ namespace TppAdapter.Fhir1
 				Status = AllergyIntolerance.SensitivityStatus.Confirmed,
 				SensitivityType_ = AllergyIntolerance.SensitivityType.Allergy,
 			};
-			FhirUtils.AddExtension(allergyIntolerance, "http://fhir.vendor.example/codeList", ClinicalCoding(eventItem.Element));
-			allergyIntolerance.AddExtension(new KeyValuePair<string, string>("http://fhir.vendor.example/notes", ToFreeText(eventItem.Element, "FreeText")));
+			FhirUtils.AddExtension(allergyIntolerance, "http://fhir.mireto.com/codeList", ClinicalCoding(eventItem.Element));
+			allergyIntolerance.AddExtension(new KeyValuePair<string, string>("http://fhir.mireto.com/notes", ToFreeText(eventItem.Element, "FreeText")));
 			allergyIntolerance.AddAssociatedEncounter(eventItem.EncounterId);
 			// An allergy counts as an active problem only when it is linked to a problem and that
 			// problem has no end date.
@@ -167,7 +167,7 @@ namespace TppAdapter.Fhir1
 			observation.Name = ClinicalCoding(eventItem.Element);
 			observation.Comments = ToFreeText(eventItem.Element, "FreeText");
 			observation.Value = ToQuantity(eventItem.Element);
-			observation.AddExtension(new KeyValuePair<string, string>("http://records.example/systmone#episodicity", eventItem.Element.Content("Episodicity")));
+			observation.AddExtension(new KeyValuePair<string, string>("http://galrifen.com/systmone#episodicity", eventItem.Element.Content("Episodicity")));
 
 			return observation;
 		}
@@ -218,9 +218,9 @@ namespace TppAdapter.Fhir1
 				Reported = false,
 				LotNumber = ToFreeText(eventItem.Element, "BatchNumber")
 			};
-			immunization.AddExtension(new KeyValuePair<string, string>("http://records.example/systmone#vaccinationname", vaccine));
-			immunization.AddExtension(new KeyValuePair<string, string>("http://records.example/systmone#vaccinationparttype", part));
-			immunization.AddExtension(new KeyValuePair<string, string>("http://fhir.vendor.example/notes", eventItem.Element.Content("Notes")));
+			immunization.AddExtension(new KeyValuePair<string, string>("http://galrifen.com/systmone#vaccinationname", vaccine));
+			immunization.AddExtension(new KeyValuePair<string, string>("http://galrifen.com/systmone#vaccinationparttype", part));
+			immunization.AddExtension(new KeyValuePair<string, string>("http://fhir.mireto.com/notes", eventItem.Element.Content("Notes")));
 			immunization.AddAssociatedEncounter(eventItem.EncounterId);
 			return immunization;
 		}
@@ -300,8 +300,8 @@ namespace TppAdapter.Fhir1
 				Status = AllergyIntolerance.SensitivityStatus.Confirmed,
 				SensitivityType_ = AllergyIntolerance.SensitivityType.Allergy
 			};
-			FhirUtils.AddExtension(allergyIntolerance, "http://fhir.vendor.example/codeList", IngredientCoding(ingredients));
-			allergyIntolerance.AddExtension(new KeyValuePair<string, string>("http://fhir.vendor.example/notes", ToFreeText(eventItem.Element, "FreeText")));
+			FhirUtils.AddExtension(allergyIntolerance, "http://fhir.mireto.com/codeList", IngredientCoding(ingredients));
+			allergyIntolerance.AddExtension(new KeyValuePair<string, string>("http://fhir.mireto.com/notes", ToFreeText(eventItem.Element, "FreeText")));
 			allergyIntolerance.AddAssociatedEncounter(eventItem.EncounterId);
 			return allergyIntolerance;
 		}
@@ -471,7 +471,7 @@ namespace TppAdapter.Fhir1
 			var dosage = element.Content("Dosage");
 			if (string.IsNullOrEmpty(dosage)) return null;
 			var quantity  = new Quantity();
-			quantity.AddExtension(new KeyValuePair<string, string>("http://records.example/systmone#vaccinationdosage", dosage));
+			quantity.AddExtension(new KeyValuePair<string, string>("http://galrifen.com/systmone#vaccinationdosage", dosage));
 			return quantity;
 		}
 

@@ -140,14 +140,15 @@ namespace SystmOneServer
             var clinical = parameters.Element("Clinical");
             if (clinical != null)
             {
-                var entries = clinical.Elements().ToList();
+                var clinicalEvent = clinical.Element("Event") ?? throw new ArgumentException("Missing field Event");
+                var entries = clinicalEvent.Elements().ToList();
                 if (entries.Count == 0)
-                    throw new ArgumentException("Missing field Clinical");
+                    throw new ArgumentException("Missing field Event");
                 foreach (var attachment in entries.Where(e => e.Name == "Attachment"))
                     _data.Element("Documents").Add(new XElement("Document", new XAttribute("NHSNumber", nhsNumber), new XAttribute("DocumentUID", NewId("D")),
                         Convert.ToBase64String(File.ReadAllBytes(Required(attachment, "DocumentPath")))));
                 var eventId = NewId("E");
-                patient.Add(new XElement("Event", new XElement("EventUID", eventId), new XElement("DateTime", DateTime.Now.ToString("s")),
+                patient.Add(new XElement("Event", new XElement("EventUID", eventId), new XElement("DateTime", (string)clinicalEvent.Attribute("DateTime") ?? DateTime.Now.ToString("s")),
                     _data.Element("Organisation").Elements("User").Where(u => u.Element("CurrentUser") != null)
                         .Select(u => new[] { new XElement("DoneBy", $"{Text(u, "Title")} {Text(u, "FirstName")} {Text(u, "Surname")}"), new XElement("UserName", Text(u, "UserName")) }),
                     entries.Where(e => e.Name != "Attachment")));
