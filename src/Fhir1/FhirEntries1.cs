@@ -167,7 +167,7 @@ namespace TppAdapter.Fhir1
 			observation.Name = ClinicalCoding(eventItem.Element);
 			observation.Comments = ToFreeText(eventItem.Element, "FreeText");
 			observation.Value = ToQuantity(eventItem.Element);
-			observation.AddExtension(new KeyValuePair<string, string>("http://galrifen.com/systmone#episodicity", eventItem.Element.Content("Episodicity")));
+			observation.AddExtension(new KeyValuePair<string, string>(TppConverter.EpisodicityExtension, eventItem.Element.Content("Episodicity")));
 
 			return observation;
 		}
@@ -218,8 +218,8 @@ namespace TppAdapter.Fhir1
 				Reported = false,
 				LotNumber = ToFreeText(eventItem.Element, "BatchNumber")
 			};
-			immunization.AddExtension(new KeyValuePair<string, string>("http://galrifen.com/systmone#vaccinationname", vaccine));
-			immunization.AddExtension(new KeyValuePair<string, string>("http://galrifen.com/systmone#vaccinationparttype", part));
+			immunization.AddExtension(new KeyValuePair<string, string>(TppConverter.VaccineNameExtension, vaccine));
+			immunization.AddExtension(new KeyValuePair<string, string>(TppConverter.VaccinePartTypeExtension, part));
 			immunization.AddExtension(new KeyValuePair<string, string>("http://fhir.mireto.com/notes", eventItem.Element.Content("Notes")));
 			immunization.AddAssociatedEncounter(eventItem.EncounterId);
 			return immunization;
@@ -471,7 +471,7 @@ namespace TppAdapter.Fhir1
 			var dosage = element.Content("Dosage");
 			if (string.IsNullOrEmpty(dosage)) return null;
 			var quantity  = new Quantity();
-			quantity.AddExtension(new KeyValuePair<string, string>("http://galrifen.com/systmone#vaccinationdosage", dosage));
+			quantity.AddExtension(new KeyValuePair<string, string>(TppConverter.DosageExtension, dosage));
 			return quantity;
 		}
 
