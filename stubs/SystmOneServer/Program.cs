@@ -103,8 +103,10 @@ namespace SystmOneServer
                                                  Text(p, "FirstName").StartsWith(forename, StringComparison.OrdinalIgnoreCase))
                                      .Select(p => new XElement("Result", Demographics(p)));
                 case "GetDocument":
+                    var owner = Required(parameters, "NhsNumber");
+                    var documentId = Required(parameters, "DocumentUID");
                     var document = _data.Element("Documents").Elements("Document").FirstOrDefault(d =>
-                        (string)d.Attribute("NHSNumber") == Required(parameters, "NhsNumber") && (string)d.Attribute("DocumentUID") == Required(parameters, "DocumentUID"));
+                        (string)d.Attribute("NHSNumber") == owner && (string)d.Attribute("DocumentUID") == documentId);
                     return new XElement("DocumentFile", document?.Value ?? throw new ArgumentException("No Document found"));
                 case "UpdatePatientRecord": return Update(FindPatient(Required(parameters, "NhsNumber")), parameters);
                 case "DeletePatientRecord": return Cancel(Required(parameters, "NhsNumber"), Required(parameters, "AppointmentUID"));
@@ -132,6 +134,12 @@ namespace SystmOneServer
             return start >= DateTime.Parse(Required(parameters, "MinDateTime")) && start < DateTime.Parse(Required(parameters, "MaxDateTime"));
         }
 
+        /// <summary>
+        /// A clinic is known by its user, site and clinic type, as slots and appointments carry them.
+        /// </summary>
+        private static bool SameClinic(XElement a, XElement b) =>
+            new[] { "UserName", "SiteName", "ClinicType" }.All(n => Text(a, n) == Text(b, n));
+
         private string NewId(string prefix) => $"{prefix}{_nextId++:D4}";
 
         private object Update(XElement patient, XElement parameters)
@@ -158,7 +166,7 @@ namespace SystmOneServer
             var clinic = appointment.Element("Clinic") ?? throw new ArgumentException("Missing field Clinic");
             var wanted = clinic.Element("Slot") ?? throw new ArgumentException("Missing field Slot");
             var slot = _data.Element("Clinics").Elements("Clinic")
-                .Where(c => new[] { "UserName", "SiteName", "ClinicType" }.All(n => Text(c, n) == Text(clinic, n)))
+                .Where(c => SameClinic(c, clinic))
                 .SelectMany(c => c.Elements("Slot"))
                 .FirstOrDefault(s => Text(s, "SlotType") == Text(wanted, "SlotType") && DateTime.Parse(Text(s, "DateTimeStart")) == DateTime.Parse(Required(wanted, "DateTimeStart")))
                 ?? throw new ArgumentException("The requested slot is not available");
@@ -176,7 +184,7 @@ namespace SystmOneServer
                 .FirstOrDefault(a => (string)a.Attribute("NHSNumber") == nhsNumber && Text(a, "AppointmentUID") == appointmentId)
                 ?? throw new ArgumentException($"No Appointment found for AppointmentUID {appointmentId}");
             appointment.Remove();
-            var clinic = _data.Element("Clinics").Elements("Clinic").FirstOrDefault(c => new[] { "UserName", "SiteName", "ClinicType" }.All(n => Text(c, n) == Text(appointment, n)));
+            var clinic = _data.Element("Clinics").Elements("Clinic").FirstOrDefault(c => SameClinic(c, appointment));
             clinic?.Add(new XElement("Slot", appointment.Element("SlotType"), appointment.Element("DateTimeStart"), appointment.Element("Duration")));
             return new XElement("AppointmentUID", appointmentId);
         }
