@@ -454,10 +454,9 @@ namespace TppAdapter.Fhir1
 			if (string.IsNullOrEmpty(valueString))
 				return null;
 			decimal valueDecimal;
-			// The parse result is ignored, so an unparseable value leaves valueDecimal at 0 and
-			// still produces a Quantity; a leading sign or thousands separator is not allowed by
-			// these styles and also yields 0.
-			decimal.TryParse(valueString, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out valueDecimal);
+			// A value that will not parse gives no Quantity rather than a wrong 0.
+			if (!decimal.TryParse(valueString, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out valueDecimal))
+				return null;
 			var units = element.Content("Units");
 			return new Quantity
 			{

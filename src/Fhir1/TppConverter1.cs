@@ -208,9 +208,9 @@ namespace TppAdapter.Fhir1
                 Id = new Uri("http://galrifen.com/medicalrecord")
             };
 
-            // The patient entry always comes first, followed by the organization when one is
-            // known.
-            bundle.Entries.Add(FhirUtils.CreateResourceEntry(patient, null));
+            // The patient entry, when there is one, comes first, followed by the organization when
+            // one is known.
+            if (patient != null) bundle.Entries.Add(FhirUtils.CreateResourceEntry(patient, null));
             if (organization != null) bundle.Entries.Add(FhirUtils.CreateResourceEntry(organization, null));
 
             return bundle;
@@ -243,6 +243,9 @@ namespace TppAdapter.Fhir1
             var organization = session?.ThisOrganisationAsFhir as Organization;
             var patient = TppConverter1.ToPatientResource(element, organization, practitioners);
             var bundle = TppConverter1.ToFhirBundle(patient, organization);
+            // Without an NHS number there is no patient id for the events to reference, so none
+            // are added.
+            if (patient == null) return bundle;
             // The same practitioner set is handed to the event entries before `AddPractitioners`
             // reads it. Calling `AddPractitioners` earlier would miss names gathered here.
             var entries = new FhirEntries1(element.Descendants("Event"), patient.Id, practitioners);

@@ -516,14 +516,16 @@ namespace TppAdapter.Fhir3
                 return null;
             }
 
-            // The parse result is ignored, so text that will not parse (a leading minus sign, a
-            // thousands separator or letters) yields a value of 0 rather than no quantity. For
-            // example, "1.5e2" parses to 150.
-            decimal.TryParse(
+            // Text that will not parse (letters, say) gives no quantity rather than a wrong 0. For
+            // example, "1.5e2" parses to 150 and "-1,250" to -1250.
+            if (!decimal.TryParse(
                 value,
-                NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent,
+                NumberStyles.Float | NumberStyles.AllowThousands,
                 CultureInfo.InvariantCulture,
-                out var valueDecimal);
+                out var valueDecimal))
+            {
+                return null;
+            }
             var units = element.Content("Units");
 
             return new Quantity

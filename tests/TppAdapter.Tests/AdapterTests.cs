@@ -113,6 +113,27 @@ namespace TppAdapter.Tests
         }
 
         [Fact]
+        public void SignedAndGroupedValuesAreReadInBothForms()
+        {
+            foreach (var form in new[] { Stu3, Dstu1 })
+            {
+                var values = Entries(Adapter(form).GetPatientRecord("9000000017"), "Observation")
+                    .Select(o => o.Resource.GetProperty("valueQuantity").GetProperty("value").GetDecimal());
+                Assert.Equal(new[] { -2.5m, 1250m }, values);
+            }
+        }
+
+        [Fact]
+        public void RecordWithoutAnNhsNumberHasNoPatientOrEvents()
+        {
+            var converter = Adapter(Dstu1).Converter;
+            var record = "<Response><Surname>Walker</Surname><Event><EventUID>E1</EventUID><ClinicalCode><Code Scheme=\"CTV3\" Code=\"H33..\" Term=\"Asthma\"/></ClinicalCode></Event></Response>";
+            Assert.Empty(Entries(converter.PatientRecordToFhir(record, null), "Patient"));
+            Assert.Empty(Entries(converter.PatientRecordToFhir(record, null), "Condition"));
+            Assert.Empty(Entries(converter.PatientDemographicsToFhir(record, null), "Patient"));
+        }
+
+        [Fact]
         public void EmptyPatientIdIsRejected()
         {
             var adapter = Adapter(Stu3);
