@@ -128,8 +128,9 @@ namespace TppAdapter.Tests
         {
             var converter = Adapter(Dstu1).Converter;
             var record = "<Response><Surname>Walker</Surname><Event><EventUID>E1</EventUID><ClinicalCode><Code Scheme=\"CTV3\" Code=\"H33..\" Term=\"Asthma\"/></ClinicalCode></Event></Response>";
-            Assert.Empty(Entries(converter.PatientRecordToFhir(record, null), "Patient"));
-            Assert.Empty(Entries(converter.PatientRecordToFhir(record, null), "Condition"));
+            var bundle = converter.PatientRecordToFhir(record, null);
+            Assert.Empty(Entries(bundle, "Patient"));
+            Assert.Empty(Entries(bundle, "Condition"));
             Assert.Empty(Entries(converter.PatientDemographicsToFhir(record, null), "Patient"));
         }
 
