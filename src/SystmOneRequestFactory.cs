@@ -23,15 +23,15 @@ namespace TppAdapter
         public static SystmOneRequest GetDocument(string identifier, string documentId) =>
             BasicRequest("GetDocument", $"<Identity><NhsNumber>{identifier?.XmlEscape()}</NhsNumber></Identity><DocumentUID>{documentId?.XmlEscape()}</DocumentUID>");
 
-        public static SystmOneRequest UpdatePatientRecord(string identifier, bool isCurentPatient, string eventXml) =>
-            BasicRequest("UpdatePatientRecord", UpdatePatientRecordParameters(identifier, isCurentPatient, eventXml, false));
+        public static SystmOneRequest UpdatePatientRecord(string identifier, bool isCurrentPatient, string eventXml) =>
+            BasicRequest("UpdatePatientRecord", UpdatePatientRecordParameters(identifier, isCurrentPatient, eventXml, false));
 
         /// <summary>
         /// Bookings go through UpdatePatientRecord as a non-clinical event rather than a dedicated
         /// function.
         /// </summary>
-        public static SystmOneRequest MakeAppointment(string identifier, bool isCurentPatient, string appointmentXml) =>
-            BasicRequest("UpdatePatientRecord", UpdatePatientRecordParameters(identifier, isCurentPatient, appointmentXml, true));
+        public static SystmOneRequest MakeAppointment(string identifier, bool isCurrentPatient, string appointmentXml) =>
+            BasicRequest("UpdatePatientRecord", UpdatePatientRecordParameters(identifier, isCurrentPatient, appointmentXml, true));
 
         public static SystmOneRequest CancelAppointment(string identifier, string appointmentId, string reason) =>
             BasicRequest("DeletePatientRecord", DeleteAppointmentParameters(identifier, appointmentId, reason));

@@ -18,12 +18,12 @@ namespace TppAdapter
         /// </summary>
         protected string ToXml(string encounterDate)
         {
-            var outp = new XElement("Event", _list);
+            var eventElement = new XElement("Event", _list);
             if (!string.IsNullOrEmpty(encounterDate))
             {
-                outp.SetAttributeValue("DateTime", encounterDate);
+                eventElement.SetAttributeValue("DateTime", encounterDate);
             }
-            return outp.ToString(SaveOptions.DisableFormatting);
+            return eventElement.ToString(SaveOptions.DisableFormatting);
         }
 
         protected void AddEntry(XElement eventElement)

@@ -63,7 +63,7 @@ namespace TppAdapter
             var nationalCode = Content(element, "NationalID");
             // The national ID is treated as a GMC number only when its type says "GMC"; otherwise
             // it is null.
-            var gcmCode = Content(element, "NationalIDType") == "GMC" ? nationalCode : null;
+            var gmcCode = Content(element, "NationalIDType") == "GMC" ? nationalCode : null;
 
             var roleCode = Content(element, "RoleCode");
             var role = Content(element, "Role");
@@ -79,7 +79,7 @@ namespace TppAdapter
             );
             user.Surname = Content(element, "Surname");
             user.Id = Content(element, "UserName");
-            user.Role = User.GetPractitionerRole(role, nationalCode, gcmCode);
+            user.Role = User.GetPractitionerRole(role, nationalCode, gmcCode);
             user.AddIdentifier("NationalCode", nationalCode);
             user.SetRole(roleCode, role);
 

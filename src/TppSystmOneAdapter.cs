@@ -356,8 +356,8 @@ namespace TppAdapter
         {
             Connect();
             bool isCurrentPatient = IsCurrentPatient(appointment.PatientId);
-            string fhir = Converter.TppAppointment(appointment);
-            string result = _systmOne.SendRequest(SystmOneRequestFactory.MakeAppointment(appointment.PatientId, isCurrentPatient, fhir));
+            string appointmentXml = Converter.TppAppointment(appointment);
+            string result = _systmOne.SendRequest(SystmOneRequestFactory.MakeAppointment(appointment.PatientId, isCurrentPatient, appointmentXml));
             // The booking reply is passed back into the same AppointmentData, which the header
             // overload of PostAppointment then reads.
             Converter.UpdateAppointment(appointment, result);
