@@ -79,12 +79,12 @@ namespace TppAdapter
 
             _tpp.Server = connectionSettings.GetItem("Address", "127.0.0.1");
             _tpp.Port = connectionSettings.GetIntegerItem("Port", 40700);
-            _tpp.ReadTimeout = connectionSettings.GetIntegerItem("ReadTimeout", 10000);
-            _tpp.ApiTimeout = connectionSettings.GetIntegerItem("ApiTimeout", 30000);
+            _tpp.ReadTimeout = connectionSettings.GetIntegerItem("ReadTimeout", TppSocket.ReadTimeoutMsDefault);
+            _tpp.ApiTimeout = connectionSettings.GetIntegerItem("ApiTimeout", TppSocket.ApiTimeoutMsDefault);
         }
 
         private void SetOutputScheme(string scheme) =>
-            _outputScheme = scheme == "SNOMED" ? SnomedOuputScheme : null;
+            _outputScheme = scheme == "SNOMED" ? SnomedOutputScheme : null;
      
         /// <summary>
         /// Throttles first, then stamps a fresh upper-case GUID so the reply's RequestUID can be
@@ -106,8 +106,7 @@ namespace TppAdapter
                 // message.
                 var apiResponseXml = GetFirstResponseMessage(_tpp.Execute(apiRequestXml));
                 ApiAccessLogger.ApiCall(requestId, functionName, (int)(DateTime.Now - timer).TotalMilliseconds, loggedRequestXml, apiResponseXml);
-                var result = ExtractResponseElement(apiResponseXml, requestId);
-                return result;
+                return ExtractResponseElement(apiResponseXml, requestId);
             }
             catch (SocketException ex)
             {
@@ -247,7 +246,7 @@ namespace TppAdapter
         private readonly ITpp _tpp;
         private DateTime _lastThrottle;
 
-        private const string SnomedOuputScheme =
+        private const string SnomedOutputScheme =
             "<OutputScheme>" +
                 "<Drugs>Dmd</Drugs>" +
                 "<Codes>Snomed</Codes>" +

@@ -23,7 +23,7 @@ namespace TppAdapter
             // connection with different settings changes coding for all of them.
             PreferredCoding = connectionSettings.PreferredCoding;
             return connectionSettings.IsStu3
-                ? (ITppConverter) Fhir3.TppConverter3.Create()
+                ? Fhir3.TppConverter3.Create()
                 : Fhir1.TppConverter1.Create();
         }
 

@@ -8,8 +8,8 @@ namespace TppAdapter
 {
     public class TppSocket: ITpp
     {
-        private const int ReadTimeoutMsDefault = 10000;
-        private const int ApiTimeoutMsDefault = 30000;
+        internal const int ReadTimeoutMsDefault = 10000;
+        internal const int ApiTimeoutMsDefault = 30000;
         private int _port;
         private int _readTimeout;
         private int _apiTimeout;

@@ -59,8 +59,7 @@ namespace TppAdapter
         {
             if (string.IsNullOrEmpty(units))
                 return units;
-            string result = units.ToLowerInvariant();
-            return result == "mm hg"
+            return units.ToLowerInvariant() == "mm hg"
                 ? "mmHg"
                 : units;
         }
