@@ -154,7 +154,7 @@ namespace TppAdapter.Fhir1
             return ClinicalCodeElement(
                 observation.Name,
                 observation.Comments,
-                resource.GetStringExtension("http://galrifen.com/systmone#episodicity"),
+                resource.GetStringExtension(TppConverter.EpisodicityExtension),
                 observation.Value as Quantity);
         }
 
@@ -170,7 +170,7 @@ namespace TppAdapter.Fhir1
                 resource.GetCodeableConceptExtension("http://fhir.mireto.com/codeList"),
                 allergy.GetStringExtension("http://fhir.mireto.com/notes"),
                 allergy.Id,
-                resource.GetStringExtension("http://galrifen.com/systmone#episodicity"));
+                resource.GetStringExtension(TppConverter.EpisodicityExtension));
 
             element.Add(new XElement("Allergy"));
             return element;
@@ -184,8 +184,8 @@ namespace TppAdapter.Fhir1
                 return null;
             }
 
-            string name = immunisation.GetStringExtension("http://galrifen.com/systmone#vaccinationname");
-            string partType = immunisation.GetStringExtension("http://galrifen.com/systmone#vaccinationparttype");
+            string name = immunisation.GetStringExtension(TppConverter.VaccineNameExtension);
+            string partType = immunisation.GetStringExtension(TppConverter.VaccinePartTypeExtension);
 
             // Both extensions are needed to name the vaccine directly; if either is missing, name
             // and part type are derived from the SNOMED or READ2 codes.
@@ -194,7 +194,7 @@ namespace TppAdapter.Fhir1
                 name = VaccineFromCoding(immunisation.VaccineType, ref partType);
             }
 
-            string dosage = FhirUtils.AsString(immunisation.DoseQuantity, "http://galrifen.com/systmone#vaccinationdosage");
+            string dosage = FhirUtils.AsString(immunisation.DoseQuantity, TppConverter.DosageExtension);
             string batchNumber = immunisation.LotNumber;
             string notes = immunisation.GetStringExtension("http://fhir.mireto.com/notes");
 

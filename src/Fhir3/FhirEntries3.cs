@@ -197,7 +197,7 @@ namespace TppAdapter.Fhir3
             observation.Value = ToQuantity(eventItem.Element);
             // Episodicity is kept as an extension; the TryAdd call is used so that an empty value
             // can be passed.
-            observation.TryAddExtension("http://galrifen.com/systmone#episodicity", eventItem.Element.Content("Episodicity"));
+            observation.TryAddExtension(TppConverter.EpisodicityExtension, eventItem.Element.Content("Episodicity"));
             return observation;
         }
 
@@ -252,9 +252,9 @@ namespace TppAdapter.Fhir3
                 Note = FhirUtils3.AsAnnotationList(ToFreeText(eventItem.Element, "Notes"), "Notes")
             };
 
-            immunisation.TryAddExtension("http://galrifen.com/systmone#vaccinationcontents", eventItem.Element.Content("Contents"));
-            immunisation.TryAddExtension("http://galrifen.com/systmone#vaccinationname", vaccineName);
-            immunisation.TryAddExtension("http://galrifen.com/systmone#vaccinationparttype", vaccinePartType);
+            immunisation.TryAddExtension(TppConverter.VaccineContentsExtension, eventItem.Element.Content("Contents"));
+            immunisation.TryAddExtension(TppConverter.VaccineNameExtension, vaccineName);
+            immunisation.TryAddExtension(TppConverter.VaccinePartTypeExtension, vaccinePartType);
 
             return immunisation;
         }

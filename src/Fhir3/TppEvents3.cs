@@ -119,7 +119,7 @@ namespace TppAdapter.Fhir3
                 // or Units.
                 var quantity = CheckValue(component.Value);
                 AddEntry(ClinicalCodeElement(
-                    component.Code, observation.Comment, FhirUtils3.GetStrExtension(resource, "http://galrifen.com/systmone#episodicity"), quantity
+                    component.Code, observation.Comment, FhirUtils3.GetStrExtension(resource, TppConverter.EpisodicityExtension), quantity
                 ));
             }
         }
@@ -164,7 +164,7 @@ namespace TppAdapter.Fhir3
             }
             var quantity = observation.Value as Quantity;
             return ClinicalCodeElement(
-                observation.Code, observation.Comment, FhirUtils3.GetStrExtension(resource, "http://galrifen.com/systmone#episodicity"), quantity
+                observation.Code, observation.Comment, FhirUtils3.GetStrExtension(resource, TppConverter.EpisodicityExtension), quantity
             );
         }
 
@@ -183,8 +183,8 @@ namespace TppAdapter.Fhir3
             {
                 return null;
             }
-            var vaccinationName = immunization.GetStringExtension("http://galrifen.com/systmone#vaccinationname");
-            var partType = immunization.GetStringExtension("http://galrifen.com/systmone#vaccinationparttype");
+            var vaccinationName = immunization.GetStringExtension(TppConverter.VaccineNameExtension);
+            var partType = immunization.GetStringExtension(TppConverter.VaccinePartTypeExtension);
             // If either extension is missing, both the name and the part type are recomputed from
             // the SNOMED or READ2 coding. VaccineFromCoding can overwrite partType through ref.
             if(string.IsNullOrEmpty(vaccinationName) || string.IsNullOrEmpty(partType))
@@ -210,7 +210,7 @@ namespace TppAdapter.Fhir3
         {
             var element = ClinicalCodeElement(
                 allergyIntolerance.Code, allergyIntolerance.Note.AsText(),
-                allergyIntolerance.Id, FhirUtils3.GetStrExtension(allergyIntolerance, "http://galrifen.com/systmone#episodicity")
+                allergyIntolerance.Id, FhirUtils3.GetStrExtension(allergyIntolerance, TppConverter.EpisodicityExtension)
             );
             element.Add(new XElement("Allergy"));
             return element;
