@@ -37,9 +37,9 @@ namespace TppAdapter.Fhir1
         /// </summary>
         public string PatientRecordListToFhir(string xml, object organisation)
         {
-            var patients = (string.IsNullOrEmpty(xml)) ? new Patient[0] : new Patient[] { TppConverter1.ToPatientResource(xml.Root(), organisation as Organization) };
+            var patients = (string.IsNullOrEmpty(xml)) ? new Patient[0] : new Patient[] { ToPatientResource(xml.Root(), organisation as Organization) };
 
-            return FhirSerializer.SerializeBundleToJson(TppConverter1.ToFhirBundle(patients));
+            return FhirSerializer.SerializeBundleToJson(ToFhirBundle(patients));
         }
 
         /// <summary>
@@ -49,10 +49,10 @@ namespace TppAdapter.Fhir1
         public string PatientSearchToFhir(string xml)
         {
             var patients = xml.Elements("Result")
-                              .Select(xElement => TppConverter1.ToPatientResource(xElement, null))
+                              .Select(xElement => ToPatientResource(xElement, null))
                               .ToList();
 
-            return FhirSerializer.SerializeBundleToJson(TppConverter1.ToFhirBundle(patients));
+            return FhirSerializer.SerializeBundleToJson(ToFhirBundle(patients));
         }
 
         /// <summary>
@@ -65,9 +65,9 @@ namespace TppAdapter.Fhir1
             var practitioners = new HashSet<string>();
             var element = xml.Root();
             var organization = session?.ThisOrganisationAsFhir as Organization;
-            var bundle = TppConverter1.ToFhirBundle(TppConverter1.ToPatientResource(element, organization, practitioners), organization);
+            var bundle = ToFhirBundle(ToPatientResource(element, organization, practitioners), organization);
 
-            TppConverter1.AddPractitioners(bundle, session, practitioners);
+            AddPractitioners(bundle, session, practitioners);
 
             return FhirSerializer.SerializeBundleToJson(bundle);
         }
@@ -80,27 +80,27 @@ namespace TppAdapter.Fhir1
         {
             var element = xml.Root();
 
-            return FhirSerializer.SerializeBundleToJson(TppConverter1.ToFhirBundle(element, session));
+            return FhirSerializer.SerializeBundleToJson(ToFhirBundle(element, session));
         }
 
         /// <summary>
         /// Produces a single `ValueSet` resource rather than a bundle.
         /// </summary>
         public string SlotTypesToFhir(IEnumerable<string> slotTypeList) =>
-            FhirSerializer.SerializeResourceToJson(TppConverter1.ToValueSet(slotTypeList));
+            FhirSerializer.SerializeResourceToJson(ToValueSet(slotTypeList));
 
         public string ClinicTypesToFhir(IEnumerable<string> clinicTypeList) =>
-            FhirSerializer.SerializeBundleToJson(TppConverter1.ToFhirBundle(clinicTypeList));
+            FhirSerializer.SerializeBundleToJson(ToFhirBundle(clinicTypeList));
 
         /// <summary>
         /// The empty-slot XML feeds the free slots, and the busy-slot XML is read as diary
         /// appointments filtered by clinic type.
         /// </summary>
         public string SlotsToFhir(string emptySlotsXml, string busySlotsXml, string clinicType) =>
-             FhirSerializer.SerializeBundleToJson(TppConverter1.ToFhirBundle(emptySlotsXml, busySlotsXml, clinicType));
+             FhirSerializer.SerializeBundleToJson(ToFhirBundle(emptySlotsXml, busySlotsXml, clinicType));
 
         public string AppointmentsToFhir(string diaryXml, string clinicType) =>
-            FhirSerializer.SerializeBundleToJson(TppConverter1.ToFhirBundle(diaryXml, clinicType));
+            FhirSerializer.SerializeBundleToJson(ToFhirBundle(diaryXml, clinicType));
 
         public AppointmentData FhirAppointment(string json)
         {
@@ -129,7 +129,7 @@ namespace TppAdapter.Fhir1
             // The start time is converted to local time before it goes into the booking XML. An
             // empty slot id makes `Create` fall back to the constructor based on time and
             // duration.
-            var slotInfo = TppAdapter.Fhir1.SlotInfo1.Create(slotId, fhirAppointment.Start.ToLocal(), duration);
+            var slotInfo = SlotInfo1.Create(slotId, fhirAppointment.Start.ToLocal(), duration);
 
             return slotInfo.ToXml(appointment.Reason);
         }
@@ -177,20 +177,20 @@ namespace TppAdapter.Fhir1
 
             // The NHS number serves both as the resource id and, below, as an identifier.
             patient.Id = nhsNumber;
-            patient.Identifier = TppConverter1.ToNhsIdentifiers(nhsNumber);
-            patient.Name = TppConverter1.ToHumanName(element);
-            patient.Gender = TppConverter1.ToFhirGender(element.Content("Sex"));
+            patient.Identifier = ToNhsIdentifiers(nhsNumber);
+            patient.Name = ToHumanName(element);
+            patient.Gender = ToFhirGender(element.Content("Sex"));
             patient.BirthDate = element.Content("DateOfBirth");
             // Only the first `Address` element is used; if there is none, the patient gets no
             // address.
-            patient.Address = TppConverter1.ToFhirAddress(element.Descendants("Address").FirstOrDefault());
+            patient.Address = ToFhirAddress(element.Descendants("Address").FirstOrDefault());
             patient.Telecom = FhirUtils.CreateTelecomList(element.Content("HomeTelephone"),
                                                            element.Content("WorkTelephone"),
                                                            element.Content("MobileTelephone"),
                                                            element.Content("EmailAddress"));
             // The GP is referenced by user name only. The full practitioner resource is appended
             // later by `AddPractitioners`.
-            patient.CareProvider = TppConverter1.CreateCareProviderList(practitioner);
+            patient.CareProvider = CreateCareProviderList(practitioner);
             patient.ManagingOrganization = (ResourceReference)FhirUtils.OrganisationReference(organization);
 
             return patient;
@@ -241,8 +241,8 @@ namespace TppAdapter.Fhir1
         {
             var practitioners = new HashSet<string>();
             var organization = session?.ThisOrganisationAsFhir as Organization;
-            var patient = TppConverter1.ToPatientResource(element, organization, practitioners);
-            var bundle = TppConverter1.ToFhirBundle(patient, organization);
+            var patient = ToPatientResource(element, organization, practitioners);
+            var bundle = ToFhirBundle(patient, organization);
             // Without an NHS number there is no patient id for the events to reference, so none
             // are added.
             if (patient == null) return bundle;
@@ -251,7 +251,7 @@ namespace TppAdapter.Fhir1
             var entries = new FhirEntries1(element.Descendants("Event"), patient.Id, practitioners);
 
             entries.AddToList(bundle.Entries);
-            TppConverter1.AddPractitioners(bundle, session, practitioners);
+            AddPractitioners(bundle, session, practitioners);
 
             return bundle;
         }
