@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using Common;
@@ -142,10 +143,10 @@ namespace TppAdapter
             Busy
         }
 
-        public static System.Collections.Generic.List<SlotInfo> GetEmptySlotsFromXml(string slotXml, System.Func<XElement, XElement, SlotInfo> creatorFn) =>
+        public static List<SlotInfo> GetEmptySlotsFromXml(string slotXml, Func<XElement, XElement, SlotInfo> creatorFn) =>
             slotXml.Elements("Clinic").SelectMany(clinic => SlotList(clinic, creatorFn)).ToList();
 
-        private static System.Collections.Generic.IEnumerable<SlotInfo> SlotList(XElement clinic, System.Func<XElement, XElement, SlotInfo> creatorFn) =>
+        private static IEnumerable<SlotInfo> SlotList(XElement clinic, Func<XElement, XElement, SlotInfo> creatorFn) =>
             clinic.Elements("Slot").Select(slot => creatorFn(clinic, slot));
 
         public int DurationInt {
@@ -162,7 +163,7 @@ namespace TppAdapter
             }
         }
 
-        public System.DateTime StartDateTime {
+        public DateTime StartDateTime {
             get
             {
                 // MinValue marks the date as not yet parsed from Start.
